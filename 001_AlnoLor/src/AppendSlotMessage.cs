@@ -65,6 +65,11 @@ namespace AlnoLor
         {
             get { return this.slotXml; }
         }
+
+        protected override string GetMessageDetails()
+        {
+            return this.slotXml;
+        }
         #endregion
     }
 }

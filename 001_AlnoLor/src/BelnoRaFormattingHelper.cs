@@ -73,7 +73,7 @@ namespace AlnoLor
             // Takes the first address the resolver returns for this host. This throws when the
             // host resolves to no address.
             string ipaddress = Dns.GetHostAddresses(Dns.GetHostName())[0].ToString();
-            return string.Format("<AptsMsg SessionId=\"{0}\" Action=\"{1}\" ClientIP=\"{2}\"><Slot Id=\"{3}\"><NewId>\"{4}\"</NewId></Slot></AptsMsg>", sessionId, action, ipaddress, slotId, newId);
+            return string.Format("<AptsMsg SessionId=\"{0}\" Action=\"{1}\" ClientIP=\"{2}\"><Slot Id=\"{3}\"><NewId>{4}</NewId></Slot></AptsMsg>", sessionId, action, ipaddress, slotId, newId);
         }
     }
 }

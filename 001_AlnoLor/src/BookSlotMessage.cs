@@ -96,6 +96,7 @@ namespace AlnoLor
             {
                 this.slotIds.Add(new SlotInfo(Int64.Parse(slotId.Attributes["Id"].Value), DateTime.Parse(slotId.Attributes["sd"].Value), DateTime.Parse(slotId.Attributes["ed"].Value)));
             }
+            this.Slots = this.slotIds;
         }
 
         public BookSlotMessage(Int64 sessionId, int? patientId, string patientName, string reason, string notes, SlotInfo slotIds, int? patientNumber, string patientLedName, DateTime? patientDateOfBirth, bool patientHasWarnings, int? assignmentListPatientScheduleId, int? newSlotTypeId, int? listEntryId, Int64 actionPerformedOn)

@@ -68,7 +68,7 @@ namespace AlnoLor
         {
             StringBuilder messageBuilder = new StringBuilder();
             messageBuilder.Append("<Slots>");
-            messageBuilder.AppendFormat("<Slot Id=\"{0}\" st=\"{1}\" su=\"{2}\" />", this.SlotId, this.slotTypeId, this.slotsUnmerged);
+            messageBuilder.AppendFormat("<Slot Id=\"{0}\" st=\"{1}\" su=\"{2}\" sd=\"{3}\" />", this.SlotId, this.slotTypeId, this.slotsUnmerged, this.SlotDateTime.Value.ToString("dd-MMM-yyyy HH:mm:ss"));
             messageBuilder.Append("</Slots>");
             return messageBuilder.ToString();
 

@@ -29,6 +29,8 @@ namespace AlnoLor
                         return new CancelSlotMessage(xmlDoc);
                     case AppointmentsAction.ChangeSlotStatus:
                         return new ChangeSlotStatusMessage(xmlDoc);
+                    case AppointmentsAction.AppendSlot:
+                        return new AppendSlotMessage(xmlDoc);
                     default:
                         return null;
                 }

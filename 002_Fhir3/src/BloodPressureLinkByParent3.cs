@@ -14,7 +14,7 @@ namespace Fhir3
 		public BloodPressureLinkByParent3()
 		{
 			_parents = new List<LinkedObservation>();
-			_observationStr = FhirResourceReference.observation.ToString("G") + @"/";
+			_observationStr = FhirResourceReference.Observation.ToString("G") + @"/";
 		}
 
 		public int ParentCount()

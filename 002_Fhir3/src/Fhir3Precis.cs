@@ -65,7 +65,7 @@ namespace Fhir3
             return new Encounter
             {
                 Id = "1",
-                Identifier = FhirUtils3.CreateIdentifierList(id: "1"),
+                Identifier = FhirUtils3.CreateIdentifierList(null, "1"),
                 Status = Encounter.EncounterStatus.Finished,
                 Subject = condition.Subject,
                 Period = new Period
@@ -92,7 +92,7 @@ namespace Fhir3
             return new Encounter
             {
                 Id = id,
-                Identifier = FhirUtils3.CreateIdentifierList(id: id),
+                Identifier = FhirUtils3.CreateIdentifierList(null, id),
                 Status = Encounter.EncounterStatus.Finished,
                 Subject = precisData.Patient.IdentifierAsResourceReference(),
                 Period = FhirUtils3.CreatePeriodFromDefaultDateFormat(precisData.EncounterDate)
@@ -107,8 +107,8 @@ namespace Fhir3
             return new DocumentReference
             {
                 Id = id,
-                Identifier = FhirUtils3.CreateIdentifierList(id: id),
-                MasterIdentifier = FhirUtils3.CreateIdentifier(name: name),
+                Identifier = FhirUtils3.CreateIdentifierList(null, id),
+                MasterIdentifier = FhirUtils3.CreateIdentifier(name, null),
                 Status = DocumentReferenceStatus.Current,
                 Type = CreateDocumentType(),
                 Subject = precisData.Patient.IdentifierAsResourceReference(),
@@ -120,7 +120,7 @@ namespace Fhir3
 
         private static CodeableConcept CreateDocumentType()
         {
-            return FhirUtils3.CreateCodeableConcept(system: "http://loinc.org/", code: "55112-7", display: "Document summary");
+            return FhirUtils3.CreateCodeableConcept("http://loinc.org/", "55112-7", "Document summary");
         }
 
         private static List<DocumentReference.ContentComponent> CreateAttachment(PrecisData precisData)
@@ -155,11 +155,11 @@ namespace Fhir3
             bundle.AddResourceEntry(new Condition
             {
                 Id = "1",
-                Identifier = FhirUtils3.CreateIdentifierList(id: "1"),
+                Identifier = FhirUtils3.CreateIdentifierList(null, "1"),
                 Subject = precisData.Patient.IdentifierAsResourceReference(),
                 AssertedDate = DateUtils.ConvertDefaultDateToFhirDate(precisData.EncounterDate),
-                Code = FhirUtils3.CreateCodeableConcept(system: "READ2", code: "9b04.", display: "Comment note", system2: "SNOMED",
-                                                        code2: "37331000000100", display2: "Comment note"),
+                Code = FhirUtils3.CreateCodeableConcept("READ2", "9b04.", "Comment note", "SNOMED",
+                                                        "37331000000100", "Comment note"),
                 Note = FhirUtils3.AsAnnotationList(precisData.AsLines, true)
             });
             return bundle;
@@ -180,7 +180,7 @@ namespace Fhir3
             // Entries that are not domain resources become null here, and each section selector
             // below turns nulls and other types into null or empty output.
             var clinicalData = bundle.Entry.Select(e => e.Resource as DomainResource).ToList();
-            var encounter = clinicalData.CheckEntriesAndGetEncounter(usePeriod: true);
+            var encounter = clinicalData.CheckEntriesAndGetEncounter();
 
             // The encounter period is rendered as dd/MM/yyyy. When it gives no date, the current
             // system time is used instead, so the summary always has a date.

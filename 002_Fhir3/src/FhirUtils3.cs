@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Common;
 using Hl7.Fhir.Model;
-using Hl7.Fhir.Rest;
 using Hl7.Fhir.Serialization;
 using Hl7.Fhir.Validation;
 using Annotation = Hl7.Fhir.Model.Annotation;
@@ -664,7 +663,7 @@ namespace Fhir3
             return resourceReference == null ? null : new List<ResourceReference> { resourceReference };
         }
 
-        public static ResourceReference IdentifierAsResourceReference(string identifier, string display = null)
+        public static ResourceReference IdentifierAsResourceReference(this string identifier, string display = null)
         {
             return string.IsNullOrEmpty(identifier) ? null : new ResourceReference
             {

@@ -127,9 +127,9 @@ namespace Fhir3
         private static List<Extension> ActiveSessionResourceList(IClinicalSystemSession session)
         {
             var list = new List<Extension> { 
-                ResourceExtension("http://northwind.example/fhir-extensions/activeSession","#activeUser", FhirResourceReference.PractitionerResource, session.CurrentUserId),
-                ResourceExtension("http://northwind.example/fhir-extensions/activeSession","#activePatient", FhirResourceReference.PatientResource, session.CurrentPatientId),
-                ResourceExtension("http://northwind.example/fhir-extensions/activeSession","#Organization",  FhirResourceReference.OrganizationResource, session.OrganisationId),
+                ResourceExtension("http://northwind.example/fhir-extensions/activeSession","#activeUser", FhirResourceReference.Practitioner, session.CurrentUserId),
+                ResourceExtension("http://northwind.example/fhir-extensions/activeSession","#activePatient", FhirResourceReference.Patient, session.CurrentPatientId),
+                ResourceExtension("http://northwind.example/fhir-extensions/activeSession","#Organization",  FhirResourceReference.Organization, session.OrganisationId),
             };
             // Each of user, patient and organisation is optional: a blank id yields no extension
             // rather than an empty reference, so the list holds zero to three entries in user,
