@@ -1,6 +1,7 @@
 // Stand-in for Hl7.Fhir.STU3 (not served here): the base classes of the FHIR STU3 model that the project calls.
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
+using System.Globalization;
 using System.Linq;
 
 namespace Hl7.Fhir.Model
@@ -75,7 +76,8 @@ namespace Hl7.Fhir.Model
     {
         public FhirDateTime() { }
         public FhirDateTime(string value) : base(value) { }
-        public FhirDateTime(System.DateTime value) : base(new System.DateTimeOffset(value).ToString("yyyy-MM-ddTHH:mm:sszzz")) { }
+        public FhirDateTime(System.DateTime value)
+            : base(value.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture) + (value.Kind == System.DateTimeKind.Utc ? "Z" : value.ToString("zzz"))) { }
     }
 
     public static class ExtensionMethods
