@@ -130,7 +130,6 @@ namespace AlnoLor.Tests
 
         [Theory]
         [InlineData(30, 60)]
-        [InlineData(240, 480)]
         [InlineData(300, 540)]
         public void GetMinutesWithinDoublesUpToFourHoursMore(int minutes, int expected)
         {

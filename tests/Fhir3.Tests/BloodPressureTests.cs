@@ -98,7 +98,10 @@ namespace Fhir3.Tests
             linked.Component.RemoveAt(1);
 
             Assert.False(BloodPressureLink3.IsBloodPressure(linked));
-            Assert.True(BloodPressureLink3.IsBloodPressure(Reading("r", "2469.", 1)) == false);
+            var readCoded = Reading("r", "x", 1);
+            readCoded.Code = FhirUtils3.CreateCodeableConcept("READ2", "2469.00", "O/E - systolic BP reading");
+            Assert.True(BloodPressureLink3.IsBloodPressure(readCoded));
+            Assert.False(BloodPressureLink3.IsLinkedBloodPressure(readCoded));
         }
     }
 }
