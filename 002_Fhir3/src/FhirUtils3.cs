@@ -357,7 +357,7 @@ namespace Fhir3
             // First looks for the description id inside the nested SNOMED description extension
             // and falls back to the flat lookup across several known URLs. The fallback is reached
             // with a null coding when the input is null.
-            return coding?.GetExtensionByUrl("https://fhir.nhs.uk/STU3/StructureDefinition/Extension-coding-sctdescid")?.GetIdExtension("descriptionId") ??
+            return coding?.GetExtension("https://fhir.nhs.uk/STU3/StructureDefinition/Extension-coding-sctdescid")?.GetIdExtension("descriptionId") ??
                    coding.GetIdExtension(CodeScheme.SnomedDescriptionIdExtensionUrls);
         }
 

@@ -169,6 +169,14 @@ namespace Hl7.Fhir.Model
         public List<ContentComponent> Content { get; set; } = new List<ContentComponent>();
     }
 
+    public class Patient : DomainResource
+    {
+    }
+
+    public class Procedure : DomainResource
+    {
+    }
+
     public class Basic : DomainResource
     {
         [Required]

@@ -1,6 +1,7 @@
 using System;
 using Common;
 using Fhir3;
+using Hl7.Fhir.Model;
 using Xunit;
 
 namespace Fhir3.Tests
@@ -45,6 +46,21 @@ namespace Fhir3.Tests
             Assert.True(CodeScheme.MatchesScheme("READ2", "READ2"));
             Assert.False(CodeScheme.MatchesScheme("http://read.info/readv2", "CTV3"));
             Assert.False(CodeScheme.MatchesScheme(null, "CTV3"));
+        }
+
+        [Fact]
+        public void SnomedDescriptionIdIsReadNestedOrFlat()
+        {
+            var nested = new Coding();
+            var sctdescid = new Extension { Url = "https://fhir.nhs.uk/STU3/StructureDefinition/Extension-coding-sctdescid" };
+            sctdescid.AddExtension("descriptionId", new Id("37436014"));
+            nested.TryAddExtensionWithExtensions(sctdescid);
+            var flat = new Coding();
+            flat.AddExtension("http://fhir.mireto.com/snomedDescriptionId", new Id("1234567014"));
+
+            Assert.Equal("37436014", nested.GetSnomedDescriptionId());
+            Assert.Equal("1234567014", flat.GetSnomedDescriptionId());
+            Assert.Null(((Coding)null).GetSnomedDescriptionId());
         }
 
         [Fact]

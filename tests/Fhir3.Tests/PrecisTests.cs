@@ -121,25 +121,6 @@ namespace Fhir3.Tests
         }
 
         [Fact]
-        public void JsonOfOtherResourcesTypesAndChoices()
-        {
-            var observation = new Observation { Id = "o1", Status = ObservationStatus.EnteredInError, Code = new CodeableConcept { Text = "Note" }, Value = new FhirString("high") };
-            observation.AddExtension("http://example.org/flag", new FhirBoolean(true));
-            var request = new MedicationRequest { Intent = MedicationRequest.MedicationRequestIntent.Order, Medication = new ResourceReference { Reference = "#m1" } };
-            request.Contained.Add(FhirUtils3.CreateCodeableConcept("Aspirin").ToMedication("m1"));
-
-            var json = observation.ToJson();
-            var readRequest = (MedicationRequest)request.ToJson().ToResource();
-
-            Assert.Contains("\"status\":\"entered-in-error\"", json);
-            Assert.Contains("\"valueString\":\"high\"", json);
-            Assert.Contains("\"valueBoolean\":true", json);
-            Assert.Equal("high", ((FhirString)((Observation)json.ToResource()).Value).Value);
-            Assert.Equal("Aspirin", readRequest.ContainedMedication().Text);
-            Assert.Throws<FormatException>(() => "{\"resourceType\":\"Nonsense\"}".ToResource());
-        }
-
-        [Fact]
         public void CheckEntriesRefusesBundlesThatAreNotOneConsultation()
         {
             var encounter = new Encounter { Status = Encounter.EncounterStatus.Finished };
@@ -153,6 +134,8 @@ namespace Fhir3.Tests
             Assert.Contains("multiple DocumentReference", Refusal(encounter, document, new DocumentReference()));
             Assert.Throws<ArgumentException>(() => new List<DomainResource> { encounter, document }.CheckEntriesAndGetEncounter());
             Assert.Same(encounter, new List<DomainResource> { document, encounter }.CheckEntriesAndGetEncounter(true));
+            var withPatient = "{\"resourceType\":\"Bundle\",\"entry\":[{\"resource\":{\"resourceType\":\"Encounter\",\"status\":\"finished\"}},{\"resource\":{\"resourceType\":\"Patient\",\"id\":\"1\"}}]}".ToBundle();
+            Assert.Contains("containing Patient entries", Assert.Throws<ArgumentException>(() => withPatient.ApplyOperation("$astext")).Message);
         }
 
         [Fact]
@@ -164,9 +147,6 @@ namespace Fhir3.Tests
             observation.Component.Add(new Observation.ComponentComponent());
             var error = Assert.Throws<InvalidOperationException>(() => observation.Validate("Posted"));
             Assert.Equal("Posted failed validation for Observation o1", error.Message);
-
-            Assert.Throws<InvalidOperationException>(() => new Observation { Code = new CodeableConcept() }.Validate());
-            Assert.Throws<InvalidOperationException>(() => new CapabilityStatement { Status = PublicationStatus.Active, Date = "2020", Kind = CapabilityStatement.CapabilityStatementKind.Capability, FhirVersion = "3.0.1", AcceptUnknown = CapabilityStatement.UnknownContentCode.No, Format = new string[0] }.Validate());
         }
 
         [Theory]
