@@ -2,6 +2,7 @@ using System;
 using System.Xml;
 using System.Xml.XPath;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 
 
 namespace AlnoLor
@@ -44,6 +45,7 @@ namespace AlnoLor
             _messageReceiver.Start();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void MessageReceivedHandler(object sender, MessageReceivedEventArgs e)
         {
             var message = MessageProcessor.GetMessage(e.Message);
@@ -64,6 +66,7 @@ namespace AlnoLor
             }
         }
         #region Appointment Cache Refersh Methods
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void RefeshBookedPatientsCache(object outputXml, double minuteswithin)
         {
             if (this.AppointmentInformation.Count > 0)
@@ -77,6 +80,7 @@ namespace AlnoLor
             bookedMarker = System.DateTime.Now.AddMinutes(minuteswithin);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void RefeshArrivedPatientsCache(object outputXml, double minuteswithin)
         {
             if (this.AppointmentInformation.Count > 0)
@@ -90,6 +94,7 @@ namespace AlnoLor
             arrivedMarker = System.DateTime.Now.AddMinutes(minuteswithin);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void RefeshSentInPatientsCache(object outputXml, double minuteswithin)
         {
             if (this.AppointmentInformation.Count > 0)
@@ -156,20 +161,18 @@ namespace AlnoLor
                 }
                 AppointmentInformation.Add(slotId, st);
             }
-            foreach (XPathNavigator sesHolder in xnav.Select("/BookedPatients/SessionHolderList/SessionHolder"))
+            foreach (XPathNavigator sesHolder in xnav.Select("//BookedPatients/SessionHolderList/SessionHolder"))
             {
                 int id = sesHolder.SelectSingleNode("DBID").ValueAsInt;
 
-                if (!SessionHolders.ContainsKey(id))
-                {
-                    SessionHolders.Add(id, sesHolder.InnerXml);
-                }
+                SessionHolders[id] = sesHolder.InnerXml;
             }
 
         }
 
         #endregion
         #region cache check and output XML methods
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool ForceCacheRefresh(AppointmentType at, double minutesWithIn)
         {
             if (AppointmentInformation.Count == 0)
@@ -191,6 +194,7 @@ namespace AlnoLor
             
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public string BuildAppointmentCacheXML(AppointmentType at, double minutesbefore, double minuteswithin)
         {
             XmlDocument xmldoc = new XmlDocument();
@@ -284,6 +288,7 @@ namespace AlnoLor
 
         #region cache status info methods
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void UpdateAppointmentStatus(int slotId, int status, out Int64 sessionId)
         {
             AppointmentStuct appointmentOId;

@@ -1,6 +1,7 @@
 using System;
 using System.Xml;
 using System.Text;
+using System.Security;
 using System.Collections.Generic;
 
 namespace AlnoLor
@@ -64,7 +65,7 @@ namespace AlnoLor
 
             }
             this.patientName = this.slotNode["Patient"]["Name"].InnerText;
-            this.reason = this.slotNode["Reason"].InnerText;
+            this.reason = this.slotNode["Reason"] != null ? this.slotNode["Reason"].InnerText : String.Empty;
             this.bookingNotes = this.slotNode["BookingNotes"].InnerText;
 
             if (this.slotNode["Patient"].Attributes["LED"] != null)
@@ -207,12 +208,12 @@ namespace AlnoLor
         {
             StringBuilder messageBuilder = new StringBuilder();
 
-            messageBuilder.AppendFormat("<Patient Id=\"{0}\" LED=\"{4}\" PNum=\"{2}\" DOB=\"{3}\" HasWarnings=\"{5}\"><Name>{1}</Name></Patient>", this.patientId.HasValue ? this.patientId.Value : -1, this.patientName, this.patientNumber.HasValue ? this.patientNumber.Value : -1, this.patientDateOfBirth.HasValue ? this.patientDateOfBirth.Value.ToString("dd-MMM-yyyy") : String.Empty, this.patientLedName, this.patientHasWarnings ? "1" : "0");
-            if (!String.IsNullOrEmpty(this.reason)) messageBuilder.AppendFormat("<Reason>{0}</Reason>", this.reason);
+            messageBuilder.AppendFormat("<Patient Id=\"{0}\" LED=\"{4}\" PNum=\"{2}\" DOB=\"{3}\" HasWarnings=\"{5}\"><Name>{1}</Name></Patient>", this.patientId.HasValue ? this.patientId.Value : -1, SecurityElement.Escape(this.patientName), this.patientNumber.HasValue ? this.patientNumber.Value : -1, this.patientDateOfBirth.HasValue ? this.patientDateOfBirth.Value.ToString("dd-MMM-yyyy") : String.Empty, SecurityElement.Escape(this.patientLedName), this.patientHasWarnings ? "1" : "0");
+            if (!String.IsNullOrEmpty(this.reason)) messageBuilder.AppendFormat("<Reason>{0}</Reason>", SecurityElement.Escape(this.reason));
 
             if (!String.IsNullOrEmpty(this.bookingNotes))
             {
-                messageBuilder.AppendFormat("<BookingNotes>{0}</BookingNotes>", this.bookingNotes);
+                messageBuilder.AppendFormat("<BookingNotes>{0}</BookingNotes>", SecurityElement.Escape(this.bookingNotes));
             }
             else
             {
@@ -237,7 +238,7 @@ namespace AlnoLor
             messageBuilder.Append("<Slots>");
             foreach (SlotInfo si in this.slotIds)
             {
-                messageBuilder.AppendFormat("<Slot Id=\"{0}\" sd=\"{1}\" ed=\"{2}\" />", si.SlotId, si.StartDateTime, si.EndDateTime.ToString("dd-MMM-yyyy HH:mm:00"));
+                messageBuilder.AppendFormat("<Slot Id=\"{0}\" sd=\"{1}\" ed=\"{2}\" />", si.SlotId, si.StartDateTime.ToString("dd-MMM-yyyy HH:mm:ss"), si.EndDateTime.ToString("dd-MMM-yyyy HH:mm:00"));
             }
             messageBuilder.Append("</Slots>");
 

@@ -1,4 +1,5 @@
 using System;
+using System.Security;
 using System.Text;
 using System.Xml;
 
@@ -52,7 +53,7 @@ namespace AlnoLor
             messageBuilder.Append(String.Format("<NewId>{0}</NewId>", this.newStatusId.ToString()));
             if (!String.IsNullOrEmpty(this.reason))
             {
-                messageBuilder.Append(String.Format("<Reason>{0}</Reason>", this.reason));
+                messageBuilder.Append(String.Format("<Reason>{0}</Reason>", SecurityElement.Escape(this.reason)));
             }
 
             return messageBuilder.ToString();

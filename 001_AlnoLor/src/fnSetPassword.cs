@@ -34,11 +34,13 @@ namespace AlnoLor
         
         /// <summary>
         /// Checks the rules in a fixed order and shows a message for only the first rule that
-        /// fails. The flag is cleared first, so any failure leaves it false.
+        /// fails. The flag and OK are cleared first, so any failure leaves them false; a valid
+        /// password is compared with the retyped one again.
         /// </summary>
         private void tbPassword_Leave(object sender, EventArgs e)
         {
             bValidPassword = false;
+            btnOk.Enabled = false;
 
             Regex hasUpperChar = new Regex(@"[A-Z]");
             Regex hasLowerChar = new Regex(@"[a-z]");
@@ -67,6 +69,7 @@ namespace AlnoLor
                 return;
             }
             bValidPassword = true;   
+            tbRetypePassword_KeyUp(sender, null);
         }
 
         private void tbRetypePassword_Leave(object sender, EventArgs e)
@@ -75,8 +78,9 @@ namespace AlnoLor
         }
 
         /// <summary>
-        /// Runs on every key release. Until the first password is valid, neither the label nor OK
-        /// is touched. The comparison is exact and case-sensitive, with no trimming.
+        /// Runs on every key release, and when the first password is left valid. Until the first
+        /// password is valid, neither the label nor OK is touched. The comparison is exact and
+        /// case-sensitive, with no trimming.
         /// </summary>
         private void tbRetypePassword_KeyUp(object sender, KeyEventArgs e)
         {

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
 using System.Threading;
 using System.Xml;
 using AlnoLor;
@@ -70,6 +71,29 @@ namespace AlnoLor.Tests
             Assert.Equal(new[] { "1", "2" }, SlotIds(doc));
             Assert.Equal("1", doc.GetElementsByTagName("Outcome")[0].InnerText);
             Assert.Equal("Dr Who", doc.GetElementsByTagName("Name")[1].InnerText);
+        }
+
+        [Fact]
+        public void WrappedReplyGivesItsSessionHolders()
+        {
+            var cache = NewCache();
+            cache.RefeshBookedPatientsCache("<EWDS><ResponseBody><Content>" + Bookings(Slot(1, 0)) + "</Content></ResponseBody></EWDS>", 60);
+
+            Assert.Equal("Dr Who", Build(cache, AppointmentType.BookedAppointments).GetElementsByTagName("Name")[1].InnerText);
+        }
+
+        [Fact]
+        public void StatusChangesArrivingWhileTheCacheIsBuiltAreAllKept()
+        {
+            var cache = NewCache();
+            cache.RefeshBookedPatientsCache(Bookings(Enumerable.Range(1, 100).Select(id => Slot(id, 0)).ToArray()), 60);
+
+            var sender = new Thread(() => { for (var id = 1; id <= 100; id++) { cache.SendMessage(new ChangeSlotStatusMessage(1, id, 2, null, 0).Send()); Thread.Sleep(1); } });
+            sender.Start();
+            while (sender.IsAlive) Build(cache, AppointmentType.BookedAppointments);
+
+            WaitFor(() => SlotIds(Build(cache, AppointmentType.ArrivedAppointment)).Length == 100);
+            Assert.Equal(100, SlotIds(Build(cache, AppointmentType.ArrivedAppointment)).Length);
         }
 
         [Fact]

@@ -112,6 +112,11 @@ namespace AlnoLor.Tests
                 Retype(dialog, "Secret123");
                 Assert.True(ok.Enabled);
                 Assert.False(mismatch.Visible);
+
+                dialog.tbPassword.Text = "Secret456";
+                Raise(dialog, "tbPassword_Leave", EventArgs.Empty);
+                Assert.False(ok.Enabled);
+                Assert.True(mismatch.Visible);
             }
         }
     }

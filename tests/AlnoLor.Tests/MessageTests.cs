@@ -89,6 +89,21 @@ namespace AlnoLor.Tests
 
             Assert.Equal(78, received.SlotId);
             Assert.Equal(2, received.NewStatusId);
+            Assert.Equal(3, ((ChangeSlotStatusMessage)MessageProcessor.GetMessage(new ChangeSlotStatusMessage(3, 78, 3, "Late & waiting <5 min", 0).Send())).NewStatusId);
+        }
+
+        [Fact]
+        public void BookingKeepsMarkupCharactersAndAnEmptyReason()
+        {
+            var start = new DateTime(2026, 3, 4, 9, 30, 0);
+            var sent = new BookSlotMessage(12, 44, "Smith & Jones", null, "BP < 140 & review", new SlotInfo(900, start, start), 44, "O'Neil \"Jo\"", null, false, null, null, null, 0);
+
+            var received = (BookSlotMessage)MessageProcessor.GetMessage(sent.Send());
+
+            Assert.Equal("Smith & Jones", received.PatientName);
+            Assert.Equal("", received.Reason);
+            Assert.Equal("BP < 140 & review", received.BookingNotes);
+            Assert.Equal("O'Neil \"Jo\"", received.PatientLedName);
         }
 
         [Fact]
