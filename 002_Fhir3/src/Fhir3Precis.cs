@@ -13,15 +13,15 @@ namespace Fhir3
 
         public static Bundle ApplyOperation(this Bundle bundle, string operation, int textLimit = 0)
         {
-            // A zero textLimit skips the single-condition lookup entirely, so the length check
-            // below compares 0 > 0 and never forces a PDF.
-            var condition = textLimit == 0 ? null : FhirUtils3.GetSingleCondition(bundle);
+            // A textLimit of 0 or less means no limit: it skips the single-condition lookup
+            // entirely and never forces a PDF.
+            var condition = textLimit <= 0 ? null : FhirUtils3.GetSingleCondition(bundle);
 
             // A missing condition or a condition without notes counts as length 0, so only a note
             // longer than textLimit switches the operation.
             var length1 = condition != null ? condition.Note?.AsText().Length : null;
             var currentLength = length1.HasValue ? length1.GetValueOrDefault() : 0;
-            if (currentLength > textLimit)
+            if (textLimit > 0 && currentLength > textLimit)
             {
                 // An over-long incoming note adds an encounter built from that condition and
                 // forces the PDF path, whatever operation was asked for.

@@ -72,14 +72,14 @@ namespace Fhir3
                 Identifier = GetFhirIdentifier(user.Id, user.Identifiers),
                 Name = CreateHumanNameList(user),
                 Telecom = CreateTelecomList(user),
-                Contained = { ToPractitionerRole(user) },
+                Contained = ToPractitionerRole(user) is PractitionerRole role ? new List<Resource> { role } : new List<Resource>(),
             };
         }
 
         private static PractitionerRole ToPractitionerRole(IUser user)
         {
-            // No role is produced without the organisation's national code. Contained then holds a
-            // null entry.
+            // No role is produced without the organisation's national code. Contained is then left
+            // empty.
             if (string.IsNullOrWhiteSpace(user?.Organisation?.NationalCode))
             {
                 return null;
@@ -806,9 +806,8 @@ namespace Fhir3
 
         public static void TryAddExtension(this IExtendable extendable, string url, int? value, bool allowZero = false)
         {
-            // A null value fails both comparisons and reaches PositiveInt with a null value. Zero
-            // is dropped unless allowZero is set.
-            if (value < 0)
+            // A null or negative value is dropped, and so is zero unless allowZero is set.
+            if (value == null || value < 0)
             {
                 return;
             }
@@ -890,8 +889,8 @@ namespace Fhir3
             var end = DateUtils.DefaultDateTimeStringToDateTime(startDate, endTime);
 
             // The period is dropped only when both times fail to parse. If just one fails, the
-            // period keeps a MinValue date for that side.
-            return start == DateTime.MinValue && end == DateTime.MinValue ? null : new Period(new FhirDateTime(start), new FhirDateTime(end));
+            // period leaves that side out.
+            return start == DateTime.MinValue && end == DateTime.MinValue ? null : new Period(start == DateTime.MinValue ? null : new FhirDateTime(start), end == DateTime.MinValue ? null : new FhirDateTime(end));
         }
 
         public static Period CreatePeriodFromDefaultDateFormat(string startDate, string endDate)
@@ -1192,8 +1191,8 @@ namespace Fhir3
             extension.TryAddExtension("numberOfRepeatPrescriptionsAllowed", allowed);
             extension.TryAddExtension("numberOfRepeatPrescriptionsIssued", issued);
             extension.TryAddExtension("authorisationExpiryDate", reviewDate);
-            // Repeat counts of zero or below are skipped, as is a MinValue review date; if all are
-            // skipped, nothing is attached.
+            // Repeat counts that are null, zero or below are skipped, as is a MinValue review date;
+            // if all are skipped, nothing is attached.
             extendable.TryAddExtensionWithExtensions(extension);
         }
 
@@ -1376,10 +1375,10 @@ namespace Fhir3
                 throw new ArgumentException("Posting does not support a bundle containing multiple DocumentReference resources");
             }
 
-            // First throws when no Encounter is present rather than returning null.
-            // CheckConsultationList has already required exactly one Encounter for a non-empty
-            // list, so in that case this finds it.
-            var encounter = resources.First(Utils.IsExactType<Encounter>) as Encounter;
+            // Null when no Encounter is present, as in an empty list. CheckConsultationList has
+            // already required exactly one Encounter for a non-empty list, so in that case this
+            // finds it.
+            var encounter = resources.FirstOrDefault(Utils.IsExactType<Encounter>) as Encounter;
 
             if (encounter == null)
             {

@@ -32,8 +32,18 @@ namespace Fhir3.Tests
             Assert.Equal("", DateUtils.FhirEndOrStartToFormattedDateOrDateTime(null, "", "dd/MM/yyyy"));
             var period = FhirUtils3.CreatePeriodFromDefaultDateFormat("05/03/2024", "09:00", "bad");
             Assert.StartsWith("2024-03-05T09:00:00", period.Start);
-            Assert.StartsWith("0001-01-01", period.End);
+            Assert.Null(period.End);
             Assert.Null(FhirUtils3.CreatePeriodFromDefaultDateFormat("05/03/2024", "bad", "bad"));
+        }
+
+        [Fact]
+        public void RepeatInformationSkipsAMissingCount()
+        {
+            var request = new MedicationRequest();
+
+            request.AddCareConnectRepeatInfoExtension(null, 2, DateTime.MinValue);
+
+            Assert.Equal("numberOfRepeatPrescriptionsIssued", Assert.Single(Assert.Single(request.Extension).Extension).Url);
         }
 
         [Fact]

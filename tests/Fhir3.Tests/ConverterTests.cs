@@ -41,7 +41,7 @@ namespace Fhir3.Tests
         {
             public string Id => "12";
             public IEnumerable<KeyValuePair<string, string>> Identifiers => new[] { new KeyValuePair<string, string>("GMC", "G1234567") };
-            public IOrganisation Organisation => new Organisation { Name = "Practice" };
+            public IOrganisation Organisation { get; set; } = new Organisation { Name = "Practice" };
             public PractitionerRole Role => PractitionerRole.Doctor;
             public KeyValuePair<string, string>? CodedRole => new KeyValuePair<string, string>("R0260", "General Medical Practitioner");
             public string Title => "Dr";
@@ -129,6 +129,7 @@ namespace Fhir3.Tests
             Assert.Equal("doctor", code.GetProperty("coding")[0].GetProperty("code").GetString());
             Assert.Equal("R0260", code.GetProperty("coding")[1].GetProperty("code").GetString());
             Assert.Equal("General Medical Practitioner", code.GetProperty("text").GetString());
+            Assert.Empty(new User { Organisation = null }.ToPractitioner().Contained);
         }
 
         [Fact]

@@ -80,6 +80,7 @@ namespace Fhir3.Tests
 
             Assert.IsType<DocumentReference>(bundle.ApplyOperation("$astext", 50).Entry[1].Resource);
             Assert.IsType<Condition>(Consultation().ApplyOperation("$astext", 5000).Entry[0].Resource);
+            Assert.IsType<Condition>(Consultation().ApplyOperation("$astext", -1).Entry[0].Resource);
         }
 
         [Fact]
